@@ -51,10 +51,13 @@ namespace TPDPWordWrapPatcher
 
                 int lastSectionFileSize = Functions.readLong(exeFile, lastSectionHeader + 0x10);
 
-                // The new section's RVA follows the last section's raw size rounded up to
+                // Uninitialised data can make the last section larger in memory than on disk.
+                int lastSectionRamSize = Math.Max(Functions.readLong(exeFile, lastSectionHeader + 0x08), lastSectionFileSize);
+
+                // The new section's RVA follows the last section's size in memory rounded up to
                 // SectionAlignment. Example: RVA 0x5000 plus size 0x1234 with alignment 0x1000
                 // gives 0x7000.
-                int newSectionRamLoc = padToAlign(lastSectionRamLoc + lastSectionFileSize, codeAlign);
+                int newSectionRamLoc = padToAlign(lastSectionRamLoc + lastSectionRamSize, codeAlign);
 
                 int lastSectionFileEnd = padToAlign(lastSectionFileLocOld + lastSectionFileSize, dataAlign);
 

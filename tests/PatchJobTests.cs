@@ -131,6 +131,12 @@ namespace TPDPWordWrapPatcher.Tests
             int shop = Convert.ToInt32(messages[0], 16);
             Assert.Equal(Long(game, shop + 15) - 0xA4, Long(patched, shop + 15));
             Assert.Equal(new byte[] { 0x42, 0x11 }, new[] { patched[shop + 150], patched[shop + 154] });
+
+            // A last section larger in memory than on disk, as uninitialised data makes it: .wwrap follows all of it.
+            byte[] bss = (byte[])game.Clone();
+            BitConverter.GetBytes(0x3000).CopyTo(bss, last + 8);
+            SelectExe(Copy(bss));
+            Assert.Equal(Long(game, last + 0xC) + 0x3000, Long(File.ReadAllBytes(OutExe), added + 0xC));
         }
 
         [Fact]
