@@ -43,6 +43,10 @@ namespace TPDPWordWrapPatcher
         public static void writeSJISString(byte[] data, int offset, string text)
         {
             byte[] strBytes = shiftJis.GetBytes(text);
+            // Characters are dropped from the end until the rest fits in 31 bytes, so a
+            // double-byte character is never cut in two.
+            for (int chars = text.Length - 1; strBytes.Length > 31; chars--)
+                strBytes = shiftJis.GetBytes(text.Substring(0, chars));
 
             // At most 31 bytes are copied, so up to 32 bytes are written including the terminator.
             // The caller must have that much room.
