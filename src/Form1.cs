@@ -37,8 +37,8 @@ namespace TPDPWordWrapPatcher
 
                 // SectionAlignment, then FileAlignment. padToAlign only works if both are powers
                 // of two.
-                int codeAlign = Functions.readLong(exeFile, 0x138);
-                int dataAlign = Functions.readLong(exeFile, 0x13C);
+                int sectionAlign = Functions.readLong(exeFile, 0x138);
+                int fileAlign = Functions.readLong(exeFile, 0x13C);
 
                 // The section table starts at 0x1F8 and each entry is 0x28 bytes, so the new entry
                 // goes directly after the last one. This assumes there is spare room in the header
@@ -57,9 +57,9 @@ namespace TPDPWordWrapPatcher
                 // The new section's RVA follows the last section's size in memory rounded up to
                 // SectionAlignment. Example: RVA 0x5000 plus size 0x1234 with alignment 0x1000
                 // gives 0x7000.
-                int newSectionRamLoc = padToAlign(lastSectionRamLoc + lastSectionRamSize, codeAlign);
+                int newSectionRamLoc = padToAlign(lastSectionRamLoc + lastSectionRamSize, sectionAlign);
 
-                int lastSectionFileEnd = padToAlign(lastSectionFileLocOld + lastSectionFileSize, dataAlign);
+                int lastSectionFileEnd = padToAlign(lastSectionFileLocOld + lastSectionFileSize, fileAlign);
 
                 // A value of -1 in a pattern is a wildcard. Here it stands for the rel32 operand
                 // of the call and the mov eax address, which differ between builds.
@@ -204,13 +204,13 @@ namespace TPDPWordWrapPatcher
                 // The double routine starts on a 16-byte boundary after the first routine. All
                 // call fixups for it are relative to that start.
                 int newcodesize_aligned = padToAlign(routinesize, 0x10);
-                int newcode_dbl_start = newcodesize_aligned + routinedblsize;
+                int newcode_dbl_end = newcodesize_aligned + routinedblsize;
 
                 // The raw size is rounded up to FileAlignment. The in-memory extent is rounded up
                 // to SectionAlignment and is used for SizeOfImage.
-                int newcodefileend = padToAlign(newcode_dbl_start, dataAlign);
+                int newcodefileend = padToAlign(newcode_dbl_end, fileAlign);
 
-                int newleftovertail = padToAlign(newcode_dbl_start, codeAlign);
+                int newcoderamend = padToAlign(newcode_dbl_end, sectionAlign);
 
                 byte[] ExeFileNew = new byte[lastSectionFileEnd + newcodefileend];
                 // Any bytes beyond the end of the last section are not copied, so trailing data
@@ -221,7 +221,7 @@ namespace TPDPWordWrapPatcher
 
                 // SizeOfImage must cover the new section's RVA plus its aligned virtual size, or
                 // the loader rejects the image.
-                Functions.writeLong(ExeFileNew, 0x150, newSectionRamLoc + newleftovertail);
+                Functions.writeLong(ExeFileNew, 0x150, newSectionRamLoc + newcoderamend);
 
                 
                 int newheader = 0x1f8 + (numSections * 0x28);
