@@ -24,8 +24,6 @@ namespace TPDPWordWrapPatcher
             {
                 byte[] exeFile = File.ReadAllBytes(ofd.FileName);
 
-                int fileSize = exeFile.Length;
-
                 int numSections = Functions.readWord(exeFile, 0x106);
 
                 // The header offsets assume the PE header starts at file offset 0x100. This is the
@@ -173,7 +171,7 @@ namespace TPDPWordWrapPatcher
 
                 MessageBox.Show(String.Format("{0:X8}", shopTextOff));
 
-                if (exeFile[shopTextOff + 148] != (byte)0x8D || exeFile[shopTextOff + 150] != (byte)0x40 || exeFile[shopTextOff + 154] != (byte)0x13)
+                if (exeFile[shopTextOff + 148] != 0x8D || exeFile[shopTextOff + 150] != 0x40 || exeFile[shopTextOff + 154] != 0x13)
                 {
                     MessageBox.Show("Err: part2 shoptext");
                     return;
@@ -215,7 +213,7 @@ namespace TPDPWordWrapPatcher
                 byte[] ExeFileNew = new byte[lastSectionFileEnd + newcodefileend];
                 // Any bytes beyond the end of the last section are not copied, so trailing data
                 // after the last section is dropped.
-                Array.Copy(exeFile, 0, ExeFileNew, 0, Math.Min(fileSize, lastSectionFileEnd));
+                Array.Copy(exeFile, 0, ExeFileNew, 0, Math.Min(exeFile.Length, lastSectionFileEnd));
 
                 Functions.writeWord(ExeFileNew, 0x106, numSections + 1);
 
